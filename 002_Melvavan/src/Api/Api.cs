@@ -51,7 +51,7 @@ public sealed record SessionResponse
     public DateTimeOffset ExpiresAt { get; init; }
 
     [JsonPropertyName("utilisateur")]
-    public SessionUser User { get; init; } = new();
+    public LicenceUser User { get; init; } = new();
 
     [JsonPropertyName("connexions")]
     public IReadOnlyList<ServerConnection> Connections { get; init; } = Array.Empty<ServerConnection>();
@@ -69,7 +69,7 @@ public sealed record ConnectionList
 /// </summary>
 public sealed class MelvavanApiException : Exception
 {
-    public MelvavanApiException(HttpStatusCode status, string? code, string message, TimeSpan? retryAfter, string? otpauth = null)
+    public MelvavanApiException(HttpStatusCode status, string? code, string message, TimeSpan? retryAfter = null, string? otpauth = null)
         : base(message)
     {
         Status = status;
