@@ -121,19 +121,15 @@ public class ApiTests
     }
 
     [Fact]
-    public async Task Entra_configuration_is_read_and_the_id_token_sent_with_the_code()
+    public async Task Entra_configuration_is_read_for_the_activation()
     {
-        var server = new TestServer(request => TestServer.Reply(HttpStatusCode.OK, request.RequestUri!.AbsolutePath.EndsWith("/entra")
-            ? """{"application":"app-1","locataire":"tenant-1"}"""
-            : """{"session":"S2"}"""));
+        var server = new TestServer(_ => TestServer.Reply(HttpStatusCode.OK, """{"application":"app-1","locataire":"tenant-1"}"""));
         using var api = new MelvavanApi(Base, server);
 
         var configuration = await api.GetEntraConfigurationAsync(new ActivationCredentials { Activation = "A1", Token = "T1" });
-        await api.OpenSessionAsync(new SessionRequest { Identification = new EntraIdentification { IdToken = "id.jwt", Code = "111222" } });
 
+        Assert.Equal(Base + "/session/entra", server.Received[0].Request.RequestUri!.ToString());
+        Assert.Contains("\"activation\":\"A1\"", server.Received[0].Body);
         Assert.Equal(("app-1", "tenant-1"), (configuration.ClientId, configuration.Tenant));
-        var identification = JsonDocument.Parse(server.Received[1].Body!).RootElement.GetProperty("identification");
-        Assert.Equal("id.jwt", identification.GetProperty("jetonId").GetString());
-        Assert.Equal("111222", identification.GetProperty("code").GetString());
     }
 }

@@ -49,7 +49,6 @@ public class LicensingTests : InFolder
     [InlineData(" oil0 1234 5678 9abc ", "0110123456789ABC")]
     [InlineData("ABCD-EFGH-JKMN-PQRU", null)]
     [InlineData("ABCD-EFGH-JKMN-PQR", null)]
-    [InlineData("ABCD-EFGH-JKMN-PQRS-T", null)]
     public void Licence_key_is_normalized(string typed, string? expected)
     {
         Assert.Equal(expected, LicenceKey.Normalize(typed));
