@@ -23,9 +23,10 @@ public static class ReceivedConnections
         foreach (var connection in connections)
         {
             var id = SafeName(connection.Id);
+            string? rdp = null;
             try
             {
-                var rdp = Save(connection, connection.Rdp, Path.Combine(folder, id + ".rdp"));
+                rdp = Save(connection, connection.Rdp, Path.Combine(folder, id + ".rdp"));
                 // An empty or absent direct file is skipped; a bad direct file rejects the whole
                 // connection, gateway file included.
                 var direct = connection.DirectRdp is { Length: > 0 }
@@ -34,7 +35,11 @@ public static class ReceivedConnections
                 accepted.Add(new Connection { Id = id, Name = connection.Name, GatewayRdp = rdp,
                     DirectRdp = direct, DirectAddress = connection.DirectAddress, AllowsAdmin = connection.Admin });
             }
-            catch (InvalidOperationException exception) { rejected.Add($"{connection.Name} : {exception.Message}"); }
+            catch (InvalidOperationException exception)
+            {
+                if (rdp is not null) { File.Delete(rdp); }
+                rejected.Add($"{connection.Name} : {exception.Message}");
+            }
         }
 
         refused = rejected;
