@@ -17,7 +17,7 @@ namespace Melvavan.App
         /// <summary>
         /// Dossier du programme. En développement, c'est le dossier de compilation : les connexions
         /// y sont copiées telles quelles, et le lanceur lit donc <c>connexions\</c> comme une future
-        /// installation (cahier des charges, § 1.5).
+        /// installation.
         /// </summary>
         internal static string ProgramFolder => AppDomain.CurrentDomain.BaseDirectory;
 
@@ -115,8 +115,8 @@ namespace Melvavan.App
                 }
 
                 ConnectionSettings overrides = settings.Effective(licence);
-                // Licence encore utilisable mais vérifiée depuis trop longtemps (cahier des charges, §
-                // 2.7) : on le dit au démarrage, pas à chaque clic.
+                // Licence encore utilisable mais vérifiée depuis trop longtemps : on le dit au
+                // démarrage, pas à chaque clic.
                 notice ??= status.Offline ? status.Message : null;
                 // The window is skipped only for one connection with no admin choice and nothing
                 // to announce; otherwise the user would miss a choice or a message.
@@ -261,7 +261,7 @@ namespace Melvavan.App
             catch (MelvavanApiException error) when (!serverUsed &&
                 (error.IsTransient || error.Status == System.Net.HttpStatusCode.NotFound))
             {
-                // Serveur injoignable ou mode d'identification désactivé (cahier des charges, § 8.3) :
+                // Serveur injoignable ou mode d'identification désactivé :
                 // on retombe sur les connexions installées sur le poste.
                 return (launcher.Connections(), null, "Serveur injoignable : connexions installées sur ce poste.");
             }
@@ -280,10 +280,9 @@ namespace Melvavan.App
             "Melvavan", "mise-a-jour.txt");
 
         /// <summary>
-        /// Interroge le serveur de mises à jour au plus une fois par jour (cahier des charges, §
-        /// 8.4), et propose l'installation : obligatoire pour la session, sinon optionnelle. Renvoie
-        /// <c>true</c> si l'installation a été lancée ou si une mise à jour obligatoire a été
-        /// refusée — le programme s'arrête alors (§ 1.4).
+        /// Interroge le serveur de mises à jour au plus une fois par jour, et propose l'installation :
+        /// obligatoire pour la session, sinon optionnelle. Renvoie <c>true</c> si l'installation a
+        /// été lancée ou si une mise à jour obligatoire a été refusée — le programme s'arrête alors.
         /// </summary>
         private static async Task<bool> UpdateAsync(AppSettings settings)
         {
@@ -358,7 +357,7 @@ namespace Melvavan.App
             }
         }
 
-        /// <summary>Mémorise les identifiants pour chaque serveur des connexions (cahier des charges, § 2.5).</summary>
+        /// <summary>Mémorise les identifiants pour chaque serveur des connexions.</summary>
         private static void KeepForRemoteDesktop(
             System.Collections.Generic.IEnumerable<Connection> connections, string user, string password)
         {

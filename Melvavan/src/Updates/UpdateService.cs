@@ -12,7 +12,7 @@ using System.Threading.Tasks;
 
 namespace Melvavan.Updates;
 
-/// <summary>Furnished by ADR.Api (IA-152): the one file a client may install this run.</summary>
+/// <summary>Furnished by ADR.Api: the one file a client may install this run.</summary>
 public sealed record PublishedVersion
 {
     [JsonPropertyName("version")]
@@ -29,14 +29,14 @@ public sealed record PublishedVersion
 }
 
 /// <summary>
-/// Result of the update check (IA-152); the names on the wire are French.
+/// Result of the update check; the names on the wire are French.
 /// </summary>
 public sealed record UpdateCheck
 {
     [JsonPropertyName("miseAJourDisponible")]
     public bool Available { get; init; }       // miseAJourDisponible
 
-    // Obligatoire : the client must not run at all until it has been updated (IA-160).
+    // Obligatoire : the client must not run at all until it has been updated.
     [JsonPropertyName("obligatoire")] public bool Mandatory { get; init; }
     [JsonPropertyName("motif")] public string? Reason { get; init; }
     [JsonPropertyName("versionInstalleeRetiree")] public bool InstalledWithdrawn { get; init; }
@@ -46,7 +46,7 @@ public sealed record UpdateCheck
 public sealed class UpdateVerificationException(string message) : Exception(message);
 
 /// <summary>
-/// Version checking and verified download of the client (IA-152).
+/// Version checking and verified download of the client.
 /// </summary>
 public sealed class UpdateService : IDisposable
 {
