@@ -110,13 +110,13 @@ public sealed class MelvavanApi : IDisposable
     }
 
     public Task<ActivationResponse> ActivateAsync(ActivationRequest request, CancellationToken cancellation = default)
-        => SendAsync<ActivationResponse>(HttpMethod.Post, "licenses/activation", request, bearer: null, cancellation);
+        => SendAsync<ActivationResponse>(HttpMethod.Post, ApiRoutes.Activation, request, bearer: null, cancellation);
     public Task<RenewalResponse> RenewAsync(ActivationCredentials credentials, CancellationToken cancellation = default)
-        => SendAsync<RenewalResponse>(HttpMethod.Post, "licenses/renewal", credentials, bearer: null, cancellation);
+        => SendAsync<RenewalResponse>(HttpMethod.Post, ApiRoutes.Renewal, credentials, bearer: null, cancellation);
     public Task ReleaseAsync(ActivationCredentials credentials, CancellationToken cancellation = default)
-        => SendAsync<object>(HttpMethod.Post, "licenses/release", credentials, bearer: null, cancellation);
+        => SendAsync<object>(HttpMethod.Post, ApiRoutes.Release, credentials, bearer: null, cancellation);
     public Task<BrandingResponse> GetBrandingAsync(ActivationCredentials credentials, CancellationToken cancellation = default)
-        => SendAsync<BrandingResponse>(HttpMethod.Post, "licenses/branding", credentials, bearer: null, cancellation);
+        => SendAsync<BrandingResponse>(HttpMethod.Post, ApiRoutes.Branding, credentials, bearer: null, cancellation);
     public Task<SessionResponse> OpenSessionAsync(SessionRequest request, CancellationToken cancellation = default)
         => SendAsync<SessionResponse>(HttpMethod.Post, "session", request, bearer: null, cancellation);
     public Task<EntraConfiguration> GetEntraConfigurationAsync(ActivationCredentials credentials, CancellationToken cancellation = default)

@@ -23,7 +23,7 @@ public static class ApiRoutes {
     /// <summary>Route POST pour libérer les jetons d'un poste.</summary>
     public const string Release = "licenses/release";
 
-    /// <summary>Route GET pour consulter une personnalisation activée.</summary>
+    /// <summary>Route POST pour consulter une personnalisation activée.</summary>
     public const string Branding = "licenses/branding";
 
     /// <summary>Résout une base configurée en chemin GET/POST, en ignorant une barre finale et l'ancienne base.</summary>
