@@ -180,17 +180,17 @@ namespace Melvavan.App
                     {
                         // A second-factor code needs a fresh ID token on each attempt, so the
                         // callback signs in again instead of reusing the first token.
-                        var code = new LoginWindow(licence.Label, null, async input =>
+                        var codeWindow = new LoginWindow(licence.Label, null, async input =>
                         {
                             using var retry = new MelvavanApi(settings.BaseAddress);
                             string id = await EntraSignIn.IdTokenAsync(configuration);
                             return await retry.OpenSessionAsync(licences.SessionRequest(
                                 new EntraIdentification { IdToken = id, Code = input.Code }));
                         });
-                        code.AskCodeOnly("compte Microsoft", error);
-                        if (code.ShowDialog() != true || code.Session is null)
+                        codeWindow.AskCodeOnly("compte Microsoft", error);
+                        if (codeWindow.ShowDialog() != true || codeWindow.Session is null)
                             return (null, null, null);
-                        entra = code.Session;
+                        entra = codeWindow.Session;
                     }
 
                     System.Collections.Generic.IReadOnlyList<Connection> local = ReceivedConnections.Write(

@@ -25,10 +25,10 @@ public static class AdCredentials
     {
         // A fresh 16-byte random nonce per call, written as 32 lowercase hex characters, makes two
         // envelopes for the same login and timestamp differ.
-        var personalNonce = new byte[16];
+        var nonce = new byte[16];
         using (var random = RandomNumberGenerator.Create())
         {
-            random.GetBytes(personalNonce);
+            random.GetBytes(nonce);
         }
 
         var inner = JsonSerializer.SerializeToUtf8Bytes(new Content
@@ -38,7 +38,7 @@ public static class AdCredentials
             Connector = connector.Connector,
             Activation = activation,
             Timestamp = now,
-            Nonce = BitConverter.ToString(personalNonce).Replace("-", string.Empty).ToLowerInvariant()
+            Nonce = BitConverter.ToString(nonce).Replace("-", string.Empty).ToLowerInvariant()
         }, Json);
 
         try

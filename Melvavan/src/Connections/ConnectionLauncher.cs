@@ -54,7 +54,7 @@ public sealed class ConnectionLauncher
                            && _isReachable(connection.DirectAddress)));
         // When direct is false the gateway file is assumed present; a connection without
         // GatewayRdp fails here.
-        var rdp = RdpFile.Read(Path.Combine(_connectionsFolder, direct ? connection.DirectRdp! : connection.GatewayRdp!));
+        var rdp = RdpFile.Read(Path.Combine(_connectionsFolder, direct ? connection.DirectRdp! : connection.GatewayRdp));
         // Unsigned files are refused before anything is written to the user folder.
         if (!rdp.IsSigned)
             throw new InvalidOperationException($"La connexion « {connection.Name} » n'est pas signée : elle ne peut pas être ouverte.");

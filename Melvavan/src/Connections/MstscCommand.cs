@@ -35,34 +35,34 @@ public static class MstscCommand
     {
         // Case-insensitive keys so later merges treat "Use Multimon:i" and "use multimon:i" as one
         // setting.
-        var o = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var overrides = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         switch (settings.Screens)
         {
             case ScreenMode.AllScreens:
-                o["use multimon:i"] = "1";
-                o["screen mode id:i"] = "2";
+                overrides["use multimon:i"] = "1";
+                overrides["screen mode id:i"] = "2";
                 break;
             case ScreenMode.ChosenScreens:
-                o["use multimon:i"] = "1";
-                o["screen mode id:i"] = "2";
+                overrides["use multimon:i"] = "1";
+                overrides["screen mode id:i"] = "2";
                 // Example: monitors 0 and 2 give "0,2"; the list is not checked against the actual
                 // displays.
-                o["selectedmonitors:s"] = string.Join(",", settings.ChosenMonitors.Select(m => m.ToString(CultureInfo.InvariantCulture)));
+                overrides["selectedmonitors:s"] = string.Join(",", settings.ChosenMonitors.Select(m => m.ToString(CultureInfo.InvariantCulture)));
                 break;
             case ScreenMode.Window:
-                o["use multimon:i"] = "0";
-                o["screen mode id:i"] = "1";
+                overrides["use multimon:i"] = "0";
+                overrides["screen mode id:i"] = "1";
                 break;
             default:
-                o["use multimon:i"] = "0";
-                o["screen mode id:i"] = "2";
+                overrides["use multimon:i"] = "0";
+                overrides["screen mode id:i"] = "2";
                 break;
         }
         // Blank or whitespace-only names leave the file's own username untouched; others are
         // trimmed.
         if (!string.IsNullOrWhiteSpace(settings.UserName))
-            o["username:s"] = settings.UserName!.Trim();
-        return o;
+            overrides["username:s"] = settings.UserName.Trim();
+        return overrides;
     }
 
     /// <summary>

@@ -94,10 +94,8 @@ public sealed class RdpFile
         // signed lines keep their order.
         var insert = result.FindIndex(line => line.StartsWith("signscope:s:", StringComparison.OrdinalIgnoreCase));
         if (insert < 0) insert = result.Count;
-        foreach (var pair in overrides)
+        foreach (var (setting, value) in overrides)
         {
-            var setting = pair.Key;
-            var value = pair.Value;
             // Both checks run before any line changes, but a later invalid pair still aborts after
             // earlier pairs were applied to the local copy only; the original file is never
             // altered.

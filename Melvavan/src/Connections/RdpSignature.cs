@@ -21,7 +21,7 @@ public static class RdpSignature
         if (string.IsNullOrWhiteSpace(value)) return null;
         try
         {
-            var blob = Convert.FromBase64String(value!.Trim());
+            var blob = Convert.FromBase64String(value.Trim());
             // Version byte must be 1 and the DER must open with a SEQUENCE tag (0x30) right after
             // the 12-byte header.
             if (blob.Length <= HeaderLength || blob[0] != 1 || blob[HeaderLength] != 0x30) return null;
